@@ -25,11 +25,10 @@ namespace DataAccessLayer
             // This always returns true; a failed insert surfaces as a SqlException from
             // ExecuteNonQuery instead.
             bool retVal = true;
-            // The columns are named Component, Who and Where, matching the flat layout of
-            // tblEvent_UA_Tha rather than the id-based tblEvent_UA, whose columns are _Where and
-            // ServerNameId. tblEvent_UA_Tha itself names the column _Where, so dbInfo.TableName
-            // must point at a table that has a [Where] column.
-            string insertCommand = @"INSERT INTO [" + dbInfo.TableName + @"] ([Component], [ObjectName], [ObjectType], [Who], [_When], [Operation], [What], [Where], [Severity], [ServerName]) " +
+            // The columns are named Component, Who and _Where, matching the flat layout of
+            // tblEvent_UA_Tha rather than the id-based tblEvent_UA, whose columns are ids such as
+            // ServerNameId.
+            string insertCommand = @"INSERT INTO [" + dbInfo.TableName + @"] ([Component], [ObjectName], [ObjectType], [Who], [_When], [Operation], [What], [_Where], [Severity], [ServerName]) " +
                                     "select @Component, @ObjectName, @ObjectType, @Who, @When, @Operation, @What, @Where, @Severity, @ServerName";
             SqlCommand sqlCommand = new SqlCommand(insertCommand, connection, transaction);
             // A null string would leave the parameter without a value and the command would fail,
