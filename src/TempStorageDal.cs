@@ -22,7 +22,7 @@ namespace DataAccessLayer
         {
             // The file name is made unique by DateTime.Now.Ticks. Two saves within the same clock
             // tick would produce the same path.
-            string path = tempStorage + @"\Lepide_" + DateTime.Now.Ticks.ToString() + @".xml";
+            string path = Path.Combine(tempStorage, @"Lepide_" + DateTime.Now.Ticks.ToString() + @".xml");
             XMLGenerator xML = new XMLGenerator();
             xML.SaveXML(path, auditEvents, typeof(List<AuditEvent>));
             return true;
