@@ -113,7 +113,7 @@ namespace SqlServerStandIn
         static void PreLogin(BinaryWriter w)
         {
             // VERSION, ENCRYPTION (not supported), INSTOPT, THREADID, MARS (off).
-            byte[][] options = { new byte[] { 15, 0, 0x07, 0xD0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, new byte[4], new byte[] { 0 } };
+            byte[][] options = { Version.Concat(new byte[2]).ToArray(), new byte[] { 2 }, new byte[] { 0 }, new byte[4], new byte[] { 0 } };
             int offset = options.Length * 5 + 1;
             for (int i = 0; i < options.Length; i++)
             {

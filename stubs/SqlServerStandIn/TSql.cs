@@ -125,7 +125,7 @@ namespace SqlServerStandIn
             return words;
         }
 
-        static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '@' || c == '#';
+        static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '@';
 
         static void Execute(SqliteConnection db, string sql, IDictionary<string, object> args, Action<SqliteDataReader> emit)
         {
