@@ -1,7 +1,6 @@
 using ParserInterfaces;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.Linq;
 using Xunit;
 
@@ -18,24 +17,7 @@ namespace DataAccessLayer.Tests
             dal = new AdoDal(new DatabaseInfo { ConnectionString = standIn.ConnectionString, TableName = "tblEvent_UA_Tha" });
         }
 
-        List<object[]> Query(string sql, string parameter = "")
-        {
-            using var connection = new SqlConnection(standIn.ConnectionString);
-            connection.Open();
-            using var command = new SqlCommand(sql, connection);
-            command.Parameters.AddWithValue("@p", parameter);
-            using var reader = command.ExecuteReader();
-            var rows = new List<object[]>();
-            while (reader.Read())
-            {
-                var row = new object[reader.FieldCount];
-                reader.GetValues(row);
-                rows.Add(row);
-            }
-            return rows;
-        }
-
-        List<string> Catalog() => Query("SELECT [name] FROM sys.tables UNION ALL SELECT [name] FROM sys.views UNION ALL SELECT [name] FROM sys.indexes WHERE [name] LIKE @p", "Clust%")
+        List<string> Catalog() => standIn.Query("SELECT [name] FROM sys.tables UNION ALL SELECT [name] FROM sys.views UNION ALL SELECT [name] FROM sys.indexes WHERE [name] LIKE @p", "Clust%")
             .Select(row => (string)row[0]).OrderBy(name => name, StringComparer.Ordinal).ToList();
 
         [Fact]
@@ -60,7 +42,7 @@ namespace DataAccessLayer.Tests
                 new AuditEvent { Component = "FS", ObjectName = "saved", When = when.AddDays(1) },
             }));
 
-            var rows = Query("SELECT [Component], [ObjectType], [Who], [_When], [Operation], [What], [_Where], [Severity], [ServerName] FROM [tblEvent_UA_Tha] WHERE [ObjectName] = @p ORDER BY [Id]", "saved");
+            var rows = standIn.Query("SELECT [Component], [ObjectType], [Who], [_When], [Operation], [What], [_Where], [Severity], [ServerName] FROM [tblEvent_UA_Tha] WHERE [ObjectName] = @p ORDER BY [Id]", "saved");
             Assert.Equal(2, rows.Count);
             Assert.Equal(new object[] { "AD", "user", "admin", when, "Create", "created", "dc1", "High", "srv1" }, rows[0]);
             Assert.Equal(new object[] { "FS", "", "", when.AddDays(1), "", "", "", "", "" }, rows[1]);
@@ -76,7 +58,7 @@ namespace DataAccessLayer.Tests
                 new AuditEvent { ObjectName = "rolled back" },
             };
             Assert.ThrowsAny<Exception>(() => dal.SaveData(events));
-            Assert.Empty(Query("SELECT [Id] FROM [tblEvent_UA_Tha] WHERE [ObjectName] = @p", "rolled back"));
+            Assert.Empty(standIn.Query("SELECT [Id] FROM [tblEvent_UA_Tha] WHERE [ObjectName] = @p", "rolled back"));
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using ParserInterfaces;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.Linq;
 using Xunit;
 
@@ -9,10 +8,12 @@ namespace DataAccessLayer.Tests
 {
     public class EntitiesTests : IClassFixture<StandIn>
     {
+        readonly StandIn standIn;
         readonly string cs;
 
         public EntitiesTests(StandIn standIn)
         {
+            this.standIn = standIn;
             cs = standIn.ConnectionString;
             new AdoDal(new DatabaseInfo { ConnectionString = cs, TableName = "tblEvent_UA_Tha" }).CreateRepository();
         }
@@ -46,11 +47,7 @@ namespace DataAccessLayer.Tests
                 AddLookup(lookup, table + " two");
                 using var dal = create(cs);
                 Assert.Equal(new[] { table + " one", table + " two" }, dal.Search().Where(s => s.Name.StartsWith(table)).OrderBy(s => s.Id).Select(s => s.Name).ToArray());
-                using var connection = new SqlConnection(cs);
-                connection.Open();
-                using var command = new SqlCommand($"SELECT COUNT(*) FROM [{table}] WHERE [{column}] LIKE @p", connection);
-                command.Parameters.AddWithValue("@p", table + " %");
-                Assert.Equal(2, (int)command.ExecuteScalar());
+                Assert.Equal(2, (int)standIn.Query($"SELECT COUNT(*) FROM [{table}] WHERE [{column}] LIKE @p", table + " %")[0][0]);
             }
         }
 

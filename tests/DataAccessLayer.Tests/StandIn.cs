@@ -1,5 +1,7 @@
 using SqlServerStandIn;
 using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 
 namespace DataAccessLayer.Tests
@@ -20,6 +22,26 @@ namespace DataAccessLayer.Tests
         }
 
         public string ConnectionString { get; }
+
+        /// <summary>
+        /// The rows of sql, run with its one parameter @p.
+        /// </summary>
+        public List<object[]> Query(string sql, string parameter = "")
+        {
+            using var connection = new SqlConnection(ConnectionString);
+            connection.Open();
+            using var command = new SqlCommand(sql, connection);
+            command.Parameters.AddWithValue("@p", parameter);
+            using var reader = command.ExecuteReader();
+            var rows = new List<object[]>();
+            while (reader.Read())
+            {
+                var row = new object[reader.FieldCount];
+                reader.GetValues(row);
+                rows.Add(row);
+            }
+            return rows;
+        }
 
         public void Dispose()
         {
