@@ -61,16 +61,16 @@ namespace DataAccessLayer
         public int UserId { get; set; }
         public DateTime _When { get; set; }
         /// <summary>
-        /// The columns for OperationId, SeverityId and Reserved1 allow NULL, but these properties
-        /// are int. Reading a row holding NULL there would fail to materialise.
+        /// The columns for OperationId, SeverityId and Reserved1 allow NULL, so these properties
+        /// are int? and a row holding NULL there reads back as null.
         /// </summary>
-        public int OperationId { get; set; }
+        public int? OperationId { get; set; }
         public string What { get; set; }
         public string _Where { get; set; }
-        public int SeverityId { get; set; }
+        public int? SeverityId { get; set; }
         public int ServerNameId { get; set; }
         public string _From { get; set; }
-        public int Reserved1 { get; set; }
+        public int? Reserved1 { get; set; }
         public string Reserved2 { get; set; }
         public string Reserved3 { get; set; }
         public MainEvent()

@@ -59,7 +59,7 @@ namespace DataAccessLayer.Tests
             using (var events = new EventDal(cs))
             {
                 events.Add(new MainEvent { ComponentTypeId = ids[0], ObjectTypeId = ids[1], UserId = ids[2], OperationId = ids[3], SeverityId = ids[4], ServerNameId = ids[5], ObjectName = "viewed", _When = when, What = "changed", _Where = "dc1" });
-                events.Add(new MainEvent { ComponentTypeId = -1, ObjectTypeId = ids[1], UserId = ids[2], OperationId = ids[3], SeverityId = ids[4], ServerNameId = ids[5], ObjectName = "viewed", _When = when.AddMinutes(1) });
+                events.Add(new MainEvent { ComponentTypeId = -1, ObjectTypeId = ids[1], UserId = ids[2], ServerNameId = ids[5], ObjectName = "viewed", _When = when.AddMinutes(1) });
                 events.Save();
             }
 
@@ -71,6 +71,11 @@ namespace DataAccessLayer.Tests
             Assert.Equal(when, read[0].When);
             Assert.Null(read[1].Component);
             Assert.Equal(when.AddMinutes(1), read[1].When);
+            Assert.Null(read[1].Operation);
+
+            using var back = new EventDal(cs);
+            var unset = Assert.Single(back.Search().Where(e => e.ComponentTypeId == -1).ToList());
+            Assert.Equal(new int?[] { null, null, null }, new int?[] { unset.OperationId, unset.SeverityId, unset.Reserved1 });
         }
 
         [Fact]
