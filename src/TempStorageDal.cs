@@ -20,9 +20,9 @@ namespace DataAccessLayer
 
         public bool SaveData(IEnumerable<AuditEvent> auditEvents)
         {
-            // The file name is made unique by DateTime.Now.Ticks. Two saves within the same clock
-            // tick would produce the same path.
-            string path = Path.Combine(tempStorage, @"Lepide_" + DateTime.Now.Ticks.ToString() + @".xml");
+            // The file name starts with DateTime.Now.Ticks, so files sort by time; the Guid after it
+            // keeps two saves within the same clock tick from writing to the same path.
+            string path = Path.Combine(tempStorage, @"Lepide_" + DateTime.Now.Ticks.ToString() + @"_" + Guid.NewGuid().ToString("N") + @".xml");
             XMLGenerator xML = new XMLGenerator();
             xML.SaveXML(path, auditEvents, typeof(List<AuditEvent>));
             return true;
