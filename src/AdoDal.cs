@@ -30,7 +30,7 @@ namespace DataAccessLayer
             // ServerNameId.
             string insertCommand = @"INSERT INTO [" + dbInfo.TableName + @"] ([Component], [ObjectName], [ObjectType], [Who], [_When], [Operation], [What], [_Where], [Severity], [ServerName]) " +
                                     "select @Component, @ObjectName, @ObjectType, @Who, @When, @Operation, @What, @Where, @Severity, @ServerName";
-            SqlCommand sqlCommand = new SqlCommand(insertCommand, connection, transaction);
+            using SqlCommand sqlCommand = new SqlCommand(insertCommand, connection, transaction);
             // A null string would leave the parameter without a value and the command would fail,
             // so nulls are stored as empty strings. Empty and missing values therefore read back
             // the same.
