@@ -34,19 +34,19 @@ namespace DataAccessLayer
             // A null string would leave the parameter without a value and the command would fail,
             // so nulls are stored as empty strings. Empty and missing values therefore read back
             // the same.
-            sqlCommand.Parameters.AddWithValue("@Component", (object)evt.Component ?? string.Empty);
-            sqlCommand.Parameters.AddWithValue("@ObjectName", (object)evt.ObjectName ?? string.Empty);
-            sqlCommand.Parameters.AddWithValue("@ObjectType", (object)evt.ObjectType ?? string.Empty);
-            sqlCommand.Parameters.AddWithValue("@Who", (object)evt.Who ?? string.Empty);
+            sqlCommand.Parameters.AddWithValue("@Component", evt.Component ?? string.Empty);
+            sqlCommand.Parameters.AddWithValue("@ObjectName", evt.ObjectName ?? string.Empty);
+            sqlCommand.Parameters.AddWithValue("@ObjectType", evt.ObjectType ?? string.Empty);
+            sqlCommand.Parameters.AddWithValue("@Who", evt.Who ?? string.Empty);
             // When is passed as it is, with no null fallback. Because the target column is
             // datetime, a value below 1753-01-01, such as DateTime.MinValue, is rejected by SQL
             // Server.
             sqlCommand.Parameters.AddWithValue("@When", evt.When);
-            sqlCommand.Parameters.AddWithValue("@Operation", (object)evt.Operation ?? string.Empty);
-            sqlCommand.Parameters.AddWithValue("@What", (object)evt.What ?? string.Empty);
-            sqlCommand.Parameters.AddWithValue("@Where", (object)evt.Where ?? string.Empty);
-            sqlCommand.Parameters.AddWithValue("@Severity", (object)evt.Severity ?? string.Empty);
-            sqlCommand.Parameters.AddWithValue("@ServerName", (object)evt.ServerName ?? string.Empty);
+            sqlCommand.Parameters.AddWithValue("@Operation", evt.Operation ?? string.Empty);
+            sqlCommand.Parameters.AddWithValue("@What", evt.What ?? string.Empty);
+            sqlCommand.Parameters.AddWithValue("@Where", evt.Where ?? string.Empty);
+            sqlCommand.Parameters.AddWithValue("@Severity", evt.Severity ?? string.Empty);
+            sqlCommand.Parameters.AddWithValue("@ServerName", evt.ServerName ?? string.Empty);
             sqlCommand.ExecuteNonQuery();
             return retVal;
         }

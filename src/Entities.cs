@@ -33,7 +33,7 @@ namespace DataAccessLayer
         {
             // Returns a deferred query; it runs against the database when enumerated, and only
             // while this context is not disposed.
-            return (IQueryable<AnyType>)this.Set<AnyType>();
+            return this.Set<AnyType>();
         }
     }
 
