@@ -58,16 +58,16 @@ namespace DataAccessLayer
         /// </summary>
         protected override void ExecuteTables()
         {
-            string qryCreateComponent = "";
+            string qryCreateTable = "";
             // One command object is reused for every statement below, and only its CommandText
             // changes.
-            SqlCommand sqlCommand = new SqlCommand(qryCreateComponent, connection, transaction);
+            SqlCommand sqlCommand = new SqlCommand(qryCreateTable, connection, transaction);
 
             string sqlTableName = "tblComponentType_UA";
             // The existence check looks only at objects owned by uid 1, normally dbo. A table of
             // the same name under another schema does not stop the create, so the script can still
             // fail there.
-            qryCreateComponent = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " +
+            qryCreateTable = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " +
                                 @" BEGIN " +
                                 @"CREATE TABLE [" + sqlTableName + @"] (" +
                                 @"[Id] [int] IDENTITY(1,1) NOT NULL, " +
@@ -78,11 +78,11 @@ namespace DataAccessLayer
                                 @") WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " +
                                 @") " +
                                 @"END " + "\r\n";
-            sqlCommand.CommandText = qryCreateComponent;
+            sqlCommand.CommandText = qryCreateTable;
             sqlCommand.ExecuteNonQuery();
 
             sqlTableName = "tblObjectType_UA";
-            qryCreateComponent = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " +
+            qryCreateTable = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " +
                                 @" BEGIN " +
                                 @"CREATE TABLE [" + sqlTableName + @"] (" +
                                 @"[Id] [int] IDENTITY(1,1) NOT NULL, " +
@@ -93,11 +93,11 @@ namespace DataAccessLayer
                                 @") WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " +
                                 @") " +
                                 @"END " + "\r\n";
-            sqlCommand.CommandText = qryCreateComponent;
+            sqlCommand.CommandText = qryCreateTable;
             sqlCommand.ExecuteNonQuery();
 
             sqlTableName = "tblUser_UA";
-            qryCreateComponent = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " +
+            qryCreateTable = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " +
                                 @" BEGIN " +
                                 @"CREATE TABLE [" + sqlTableName + @"] (" +
                                 @"[Id] [int] IDENTITY(1,1) NOT NULL, " +
@@ -108,11 +108,11 @@ namespace DataAccessLayer
                                 @") WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " +
                                 @") " +
                                 @"END " + "\r\n";
-            sqlCommand.CommandText = qryCreateComponent;
+            sqlCommand.CommandText = qryCreateTable;
             sqlCommand.ExecuteNonQuery();
 
             sqlTableName = "tblOperation_UA";
-            qryCreateComponent = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " +
+            qryCreateTable = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " +
                                 @" BEGIN " +
                                 @"CREATE TABLE [" + sqlTableName + @"] (" +
                                 @"[Id] [int] IDENTITY(1,1) NOT NULL, " +
@@ -123,11 +123,11 @@ namespace DataAccessLayer
                                 @") WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " +
                                 @") " +
                                 @"END " + "\r\n";
-            sqlCommand.CommandText = qryCreateComponent;
+            sqlCommand.CommandText = qryCreateTable;
             sqlCommand.ExecuteNonQuery();
 
             sqlTableName = "tblSeverity_UA";
-            qryCreateComponent = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " +
+            qryCreateTable = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " +
                                 @" BEGIN " +
                                 @"CREATE TABLE [" + sqlTableName + @"] (" +
                                 @"[Id] [int] IDENTITY(1,1) NOT NULL, " +
@@ -138,11 +138,11 @@ namespace DataAccessLayer
                                 @") WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " +
                                 @") " +
                                 @"END " + "\r\n";
-            sqlCommand.CommandText = qryCreateComponent;
+            sqlCommand.CommandText = qryCreateTable;
             sqlCommand.ExecuteNonQuery();
 
             sqlTableName = "tblComponentName_UA";
-            qryCreateComponent = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " +
+            qryCreateTable = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " +
                                 @" BEGIN " +
                                 @"CREATE TABLE [" + sqlTableName + @"] (" +
                                 @"[Id] [int] IDENTITY(1,1) NOT NULL, " +
@@ -153,7 +153,7 @@ namespace DataAccessLayer
                                 @") WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " +
                                 @") " +
                                 @"END " + "\r\n";
-            sqlCommand.CommandText = qryCreateComponent;
+            sqlCommand.CommandText = qryCreateTable;
             sqlCommand.ExecuteNonQuery();
 
             // tblEvent_UA stores ids into the lookup tables instead of text. There are no foreign
@@ -163,7 +163,7 @@ namespace DataAccessLayer
             string indexName = "ClustIndex-" + sqlTableName + "-_When";
             // The primary key is nonclustered so that the clustered index can go on _When DESC
             // below. Newest events sit first, which suits time-range scans.
-            qryCreateComponent = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " + "\r\n" +
+            qryCreateTable = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " + "\r\n" +
                                 @"BEGIN " +
                                 @"CREATE TABLE [" + sqlTableName + @"] (" +
                                 @"[Id] [bigint] IDENTITY(1,1) NOT NULL, " + "\r\n" +
@@ -197,7 +197,7 @@ namespace DataAccessLayer
                                 @") WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_EXISTING = OFF, ONLINE = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " + "\r\n" +
                                 @"END " + "\r\n" +
                                 @"END " + "\r\n";
-            sqlCommand.CommandText = qryCreateComponent;
+            sqlCommand.CommandText = qryCreateTable;
             sqlCommand.ExecuteNonQuery();
 
 
@@ -205,7 +205,7 @@ namespace DataAccessLayer
             // alert status columns. EventThaDal maps MainEventTha to it.
             sqlTableName = "tblEvent_UA_Tha";
             indexName = "ClustIndex-" + sqlTableName + "-_When";
-            qryCreateComponent = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " + "\r\n" +
+            qryCreateTable = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + sqlTableName + @"' AND uid = 1 ) " + "\r\n" +
                                 @"BEGIN " +
                                 @"CREATE TABLE [" + sqlTableName + @"] (" +
                                 @"[Id] [bigint] IDENTITY(1,1) NOT NULL, " + "\r\n" +
@@ -241,7 +241,7 @@ namespace DataAccessLayer
                                 @") WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_EXISTING = OFF, ONLINE = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " + "\r\n" +
                                 @"END " + "\r\n" +
                                 @"END " + "\r\n";
-            sqlCommand.CommandText = qryCreateComponent;
+            sqlCommand.CommandText = qryCreateTable;
             sqlCommand.ExecuteNonQuery();
         }
 
@@ -256,8 +256,8 @@ namespace DataAccessLayer
             string qryCreateView = "SELECT [name] FROM sys.views WHERE [name] = N'" + viewName + "' ";
             SqlCommand sqlCommand = new SqlCommand(qryCreateView, connection, transaction);
             // ExecuteScalar returns null when no row matches, meaning the view does not exist yet.
-            object objComponent = sqlCommand.ExecuteScalar();
-            if (objComponent == null)
+            object objView = sqlCommand.ExecuteScalar();
+            if (objView == null)
             {
                 // The view needs tblEvent_UA and the lookup tables, so ExecuteTables must have run
                 // first. CREATE VIEW must be the only statement in its batch, which is why it runs
