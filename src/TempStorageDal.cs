@@ -23,8 +23,8 @@ namespace DataAccessLayer
             // The file name starts with DateTime.Now.Ticks, so files sort by time; the Guid after it
             // keeps two saves within the same clock tick from writing to the same path.
             string path = Path.Combine(tempStorage, @"Lepide_" + DateTime.Now.Ticks.ToString() + @"_" + Guid.NewGuid().ToString("N") + @".xml");
-            XMLGenerator xML = new XMLGenerator();
-            xML.SaveXML(path, auditEvents, typeof(List<AuditEvent>));
+            XMLGenerator xmlGenerator = new XMLGenerator();
+            xmlGenerator.SaveXML(path, auditEvents, typeof(List<AuditEvent>));
             return true;
         }
 
