@@ -22,9 +22,6 @@ namespace DataAccessLayer
         /// </summary>
         protected override bool Execute(AuditEvent evt)
         {
-            // This always returns true; a failed insert surfaces as a SqlException from
-            // ExecuteNonQuery instead.
-            bool retVal = true;
             // The columns are named Component, Who and _Where, matching the flat layout of
             // tblEvent_UA_Tha rather than the id-based tblEvent_UA, whose columns are ids such as
             // ServerNameId.
@@ -48,7 +45,9 @@ namespace DataAccessLayer
             sqlCommand.Parameters.AddWithValue("@Severity", evt.Severity ?? string.Empty);
             sqlCommand.Parameters.AddWithValue("@ServerName", evt.ServerName ?? string.Empty);
             sqlCommand.ExecuteNonQuery();
-            return retVal;
+            // This always returns true; a failed insert surfaces as a SqlException from
+            // ExecuteNonQuery instead.
+            return true;
         }
 
         /// <summary>
